@@ -18,7 +18,7 @@ public class Jobs {
         if (folder != null) k.SetValue("Folder", folder);
         MainForm.UpdateAt = "http://127.0.0.1:5890/"; MainForm.LoginAt = "127.0.0.1:5891"; var f = new MainForm(false); f.Show(); Until(() => !f.Busy); return f;
     }
-    static MainForm Installed(string lang = "en") => Press(Open(Path.GetTempPath() + Guid.NewGuid(), lang));
+    static MainForm Installed(string lang = "en") { return Press(Open(Path.GetTempPath() + Guid.NewGuid(), lang)); }
 
     [Fact] public void StartFromTheWebsite() {
         string log = Open(Installed("ru").Folder).Folder + "/game.log"; MainForm f = null;

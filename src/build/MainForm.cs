@@ -61,7 +61,7 @@ public class MainForm : Form {
     T Add<T>(T c, int x, int y, int w, string text = "") where T : Control {
         c.SetBounds(x, y, w, c.Height); c.Text = Translate(text); Controls.Add(c); return c;
     }
-    static string Setting(string name) => Settings.GetValue(name) as string;
+    static string Setting(string name) { return Settings.GetValue(name) as string; }
     static void Save(string name, string v) { if (v == null) Settings.DeleteValue(name, false); else Settings.SetValue(name, v); }
     void Ui(Action a) { if (InvokeRequired) BeginInvoke(a); else a(); }
     void Log(string s) { Ui(() => log.AppendText(s + "\r\n")); }
@@ -72,7 +72,7 @@ public class MainForm : Form {
         if (Folder != null) Run(false, false);
     }
     public string ServerStatus() {
-        try { return new WebClient().DownloadString(UpdateAt + "status").Trim() == "open" ? "Server online · world open" : "Server problem · world closed"; }
+        try { return new WebClient().DownloadString(UpdateAt + "status") == "open" ? "Server online · world open" : "Server problem · world closed"; }
         catch { return "Server unreachable"; }
     }
 
@@ -124,7 +124,7 @@ public class MainForm : Form {
             using (var s = fi.OpenRead()) return string.Compare(BitConverter.ToString(SHA256.Create().ComputeHash(s)).Replace("-", ""), f.sha256, true) != 0;
         });
     }
-    string Local(ManifestFile f) => Path.Combine(Folder, string.IsNullOrEmpty(f.dest) ? f.path : f.dest);
+    string Local(ManifestFile f) { return Path.Combine(Folder, string.IsNullOrEmpty(f.dest) ? f.path : f.dest); }
     int Download() {
         long total = 1, done = 0; int failed = 0; Todo.ForEach(f => total += f.size);
         foreach (var f in Todo.ToArray()) try {
@@ -165,11 +165,10 @@ public class MainForm : Form {
         } catch (Exception e) { return Translate("Login failed: ") + e.GetBaseException().Message; }
     }
 
-    // R3Engine.ini's [RenderState] values.
-    string Ini() => Folder == null ? "" : Path.Combine(Folder, "R3Engine.ini");
-    static Regex Key(string key) => new Regex("(?im)^" + key + @"=([^\r\n]*)");
-    static string Get(string t, string key) => Key(key).Match(t).Groups[1].Value.Trim();
-    static string Put(string t, string key, string v) => Key(key).Replace(t, key + "=" + v);
+    string Ini() { return Folder == null ? "" : Path.Combine(Folder, "R3Engine.ini"); }
+    static Regex Key(string key) { return new Regex("(?im)^" + key + @"=([^\r\n]*)"); }
+    static string Get(string t, string key) { return Key(key).Match(t).Groups[1].Value; }
+    static string Put(string t, string key, string v) { return Key(key).Replace(t, key + "=" + v); }
     void ReadDisplay() {
         if (!File.Exists(Ini())) return;
         string t = File.ReadAllText(Ini()); res.SelectedItem = Get(t, "ScreenXSize") + "x" + Get(t, "ScreenYSize"); fullscreen.Checked = Get(t, "FullScreen") == "TRUE";
