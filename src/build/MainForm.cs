@@ -177,7 +177,7 @@ public class MainForm : Form {
         if (!File.Exists(Ini())) return "Install the game first.";
         if (res.SelectedItem == null) return "Pick a resolution.";
         try {
-            string[] r = res.Text.Split('x');
+            string[] r = $"{res.SelectedItem}".Split('x');
             File.WriteAllText(Ini(), Put(Put(Put(File.ReadAllText(Ini()), "ScreenXSize", r[0]), "ScreenYSize", r[1]), "FullScreen", fullscreen.Checked ? "TRUE" : "FALSE"));
             return "Display saved - takes effect next time the game starts.";
         } catch (Exception e) { return Translate("Could not write R3Engine.ini:\r\n") + e.Message; }
