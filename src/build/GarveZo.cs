@@ -50,7 +50,7 @@ public class Program {
                 var me = Process.GetCurrentProcess();
                 foreach (Process p in Process.GetProcessesByName(me.ProcessName)) {
                     if (p.Id == me.Id || p.MainWindowHandle == IntPtr.Zero) continue;
-                    ShowWindowAsync(p.MainWindowHandle, 9); SetForegroundWindow(p.MainWindowHandle);
+                    ShowWindowAsync(p.MainWindowHandle, SW_RESTORE); SetForegroundWindow(p.MainWindowHandle);
                     break;
                 }
                 return;
