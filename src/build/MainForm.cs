@@ -130,7 +130,7 @@ public class MainForm : Form {
         foreach (var f in Todo.ToArray()) try {
             if (stop) break;
             Directory.CreateDirectory(Path.GetDirectoryName(Local(f))); new WebClient().DownloadFile(UpdateAt + "files/" + f.path, Local(f));
-            Todo.Remove(f); Log(f.path); done += f.size; int v = (int)(done * 1000 / total); Ui(() => bar.Value = v);
+            Todo.Remove(f); Log(f.path); done += f.size; int v = (int)(done * bar.Maximum / total); Ui(() => bar.Value = v);
         } catch (Exception e) { failed++; Log(f.path + ": " + e.Message); }
         return failed;
     }
