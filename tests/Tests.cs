@@ -65,7 +65,7 @@ public class Jobs {
     // Account, then PLAY and the login's replies.
     [Fact] public void Play() {
         var f = Installed(); string log = f.Folder + "/game.log"; f.account.Text = "player"; f.password.Text = "secret"; f.remember.Checked = true; f.Play();
-        Until(() => File.Exists(log)); Assert.Equal(33, File.ReadAllText(log).Length); f = Open(f.Folder); Assert.Equal("secret", f.password.Text);
+        Until(() => File.Exists(log) && new FileInfo(log).Length > 0); Assert.Equal(33, new FileInfo(log).Length); f = Open(f.Folder); Assert.Equal("secret", f.password.Text);
         f.remember.Checked = false; f.Play(); Assert.Empty(new MainForm(false).account.Text); Assert.EndsWith("logged in", f.Login("LOGIN player secret"));
         Assert.EndsWith("password", f.Login("LOGIN player nope")); var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 5893);
         l.Start(); MainForm.LoginAt = "127.0.0.1:5893"; Assert.EndsWith("login server", f.Login("")); l.AcceptTcpClient().Close();
